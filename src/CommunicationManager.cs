@@ -1242,6 +1242,25 @@ namespace Veltano.PluManager
 			}
 			return taxItems;
 		}
+		private void GetPluStats(DoWorkEventArgs bg_worker_event_args)
+		{
+			try
+			{
+				long min, max, count, sold_min, sold_max, sold_count, plu_count;
+				m_communication.GetPluStats(out min, out max, out count,
+					out sold_min, out sold_max, out sold_count, out plu_count);
+				m_list_info_struct.PluEntries = (int)plu_count;
+				m_list_info_struct.PluFirstUsedEntry = (int)min;
+				m_list_info_struct.PluLastUsedEntry = (int)max;
+				m_list_info_struct.TaxEntries = m_communication.GetTaxEntryCount();
+				m_list_info_struct.DepartmentEntries = m_communication.GetDepartmentEntryCount();
+				bg_worker_event_args.Result = COMMUNICATION_STATE.COMPLETED;
+			}
+			catch (Exception e)
+			{
+				SendFailedEvent(e, bg_worker_event_args);
+			}
+		}
 		private void GetPrinterIntensity(DoWorkEventArgs bg_worker_event_args)
 		{
 			try

@@ -462,6 +462,18 @@ namespace Veltano.PluManager
 
 
         /// <summary>
+        /// Send command with retries
+        /// </summary>
+        /// <param name="cmd">Command type</param>
+        /// <param name="data">Command parameters</param>
+        /// <returns></returns>
+        public ErrorCode SendCommand(Byte cmd, Byte[] data)
+        {
+            return SendCommand(cmd, data, true);
+        }
+
+
+        /// <summary>
         /// Send command (2)
         /// </summary>
         /// <param name="cmd"></param>
