@@ -403,7 +403,7 @@ namespace Veltano.PluManager
 					rate.InUse = data[j * 4] == 0 ? false : true;
 					rate.Index = j;
 					rate.Rate = DataConvertor.ConvertByteArray2Data(
-						data, j * 4 + 2, 2) / 100;
+						data, j * 4 + 2, 2) / 100.0;
 					rates.Add(rate);
 				}
 			return rates;
@@ -1225,9 +1225,8 @@ namespace Veltano.PluManager
 		{
 			List<TaxItem> taxItems = new List<TaxItem>();
 			byte[] data = m_communication.DownloadTax();
-			// Records are 4 bytes: in-use flag, SpZw byte and a 2-byte rate. The division is done
-			// before any conversion to a fractional value, so if the convertor returns an integer
-			// type the rate is truncated. Example: 1850 becomes 18.
+			// Records are 4 bytes: in-use flag, SpZw byte and a 2-byte rate in hundredths of a
+			// percent. Example: 1850 becomes 18.5.
 			if (data.Length % 4 == 0)
 			{
 				for (int j = 0; j < data.Length / 4; j++)
@@ -1236,7 +1235,7 @@ namespace Veltano.PluManager
 					rate.InUse = data[j * 4] == 0 ? false : true;
 					rate.SpZw = data[j * 4 + 1];
 					rate.Index = j;
-					rate.Rate = DataConvertor.ConvertByteArray2Data(data, j * 4 + 2, 2) / 100;
+					rate.Rate = DataConvertor.ConvertByteArray2Data(data, j * 4 + 2, 2) / 100.0;
 					taxItems.Add(rate);
 				}
 			}

@@ -408,7 +408,7 @@ namespace Veltano.PluManager
             Encoding.GetEncoding("ISO-8859-2").GetBytes(Name).CopyTo(bytes, 0x04);
             bytes[0x2D] = 0x40;
             bcdTmp = new byte[4];
-            DataConvertor.DecimalToBCD((int)(UnitPrice * 100), ref bcdTmp);
+            DataConvertor.DecimalToBCD((int)Math.Round(UnitPrice * 100), ref bcdTmp);
             Array.Copy(bcdTmp, 0, bytes, 0x2e, 4);
             bcdTmp = new byte[8];
             DataConvertor.DecimalToBCD(Barcode, ref bcdTmp);
