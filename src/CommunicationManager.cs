@@ -1011,7 +1011,23 @@ namespace Veltano.PluManager
 		}
 		private void SetForeignCurrencies(DoWorkEventArgs bg_worker_event_args)
 		{
-
+			int progress = 0;
+			try
+			{
+				UpdateProgressBar(progress);
+				foreach (ForeignCurrencyItem item in m_config_struct.ForeignCurrencyList)
+				{
+					m_communication.ForeignCurrencyUpload((byte)item.No, item.RawRate, item.Name, item.Code, item.Sign,
+						item.SignDirection, item.ThousandsSeparator, item.CentSeparator, item.CentDigitNumber);
+					progress += 100 / m_config_struct.ForeignCurrencyList.Count;
+					UpdateProgressBar(progress);
+				}
+				bg_worker_event_args.Result = COMMUNICATION_STATE.COMPLETED;
+			}
+			catch (Exception e)
+			{
+				SendFailedEvent(e, bg_worker_event_args);
+			}
 		}
 		private void SetBarcodeTypes(DoWorkEventArgs bg_worker_event_args)
 		{
@@ -1410,6 +1426,7 @@ namespace Veltano.PluManager
 			{
 				int byte_count, flag;
 				m_communication.GetImageInfo(out byte_count, out flag);
+				m_image_array = new byte[byte_count * flag / 8];
 				bg_worker_event_args.Result = COMMUNICATION_STATE.COMPLETED;
 			}
 			catch (Exception e)
@@ -1423,6 +1440,13 @@ namespace Veltano.PluManager
 			try
 			{
 				ImageInfo(bg_worker_event_args);
+				for (int i = 0; i * m_receipt_image_chunk < m_image_array.Length; i++)
+				{
+					m_communication.ImageDownload(out buff, (byte)i);
+					Array.Copy(buff, 0, m_image_array, i * m_receipt_image_chunk,
+						Math.Min(buff.Length, m_image_array.Length - i * m_receipt_image_chunk));
+					UpdateProgressBar((i + 1) * m_receipt_image_chunk * 100 / m_image_array.Length);
+				}
 				bg_worker_event_args.Result = COMMUNICATION_STATE.COMPLETED;
 			}
 			catch (Exception e)
@@ -1561,18 +1585,50 @@ namespace Veltano.PluManager
 		}
 		private void GetForeignCurrencies(DoWorkEventArgs bg_worker_event_args)
 		{
-
+			try
+			{
+				UpdateProgressBar(0);
+				m_communication.ForeignCurrencyInfo(out m_config_struct.ForeignCurrencyCount,
+					out m_config_struct.ForeignCurrencyNameLength);
+				m_config_struct.ForeignCurrencyList = new List<ForeignCurrencyItem>();
+				for (byte i = 0; i < m_config_struct.ForeignCurrencyCount; i++)
+				{
+					UInt64 rate;
+					string name, sign;
+					Int16 code;
+					char sign_dir, th_separ, cent_separ;
+					byte cent_dig_no;
+					m_communication.ForeignCurrencyDownload(i, out rate, out name, out code, out sign,
+						out sign_dir, out th_separ, out cent_separ, out cent_dig_no);
+					ForeignCurrencyItem item = new ForeignCurrencyItem(m_config_struct.ForeignCurrencyNameLength);
+					item.No = i;
+					item.RawRate = rate;
+					item.Name = name;
+					item.Code = code;
+					item.Sign = sign;
+					item.SignDirection = sign_dir;
+					item.ThousandsSeparator = th_separ;
+					item.CentSeparator = cent_separ;
+					item.CentDigitNumber = cent_dig_no;
+					m_config_struct.ForeignCurrencyList.Add(item);
+					UpdateProgressBar(100 * (i + 1) / m_config_struct.ForeignCurrencyCount);
+				}
+				bg_worker_event_args.Result = COMMUNICATION_STATE.COMPLETED;
+			}
+			catch (Exception e)
+			{
+				SendFailedEvent(e, bg_worker_event_args);
+			}
 		}
 
 		private void GetAllConfigurations(DoWorkEventArgs bg_worker_event_args)
 		{
-			uint code_page;
 			try
 			{
 				int increment;
 				int progress = 0;
 				UpdateProgressBar(progress);
-				code_page = m_communication.GetCodePage();
+				m_code_page = m_communication.GetCodePage();
 				m_communication.GetHeaderFooterMsgInfo(out m_config_struct.HeaderMaxLines, out m_config_struct.HeaderMaxBytes,
 					out m_config_struct.HeaderMaxPrintableChars, out m_config_struct.FooterMaxLines, out m_config_struct.FooterMaxBytes,
 					out m_config_struct.FooterMaxPrintableChars);

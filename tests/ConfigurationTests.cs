@@ -152,6 +152,7 @@ namespace Veltano.PluManager.Tests
             Assert.Equal(2, Manager.Config.PrinterIntensity);
             Assert.Equal(7, Manager.Config.BarcodeTypes[9]);
             Assert.Equal(4, Manager.Config.ForeignCurrencyNameLength);
+            Assert.Equal(1250u, Manager.CodePage);
         }
 
         [Fact]
