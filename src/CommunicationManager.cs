@@ -9,6 +9,7 @@ namespace Veltano.PluManager
 	using System.Collections.Generic;
     using Veltano.PluManager.Communication;
 	using Microsoft.Win32;
+	using System.Security.Cryptography;
     public partial class CommunicationManager
     {
 		public class ConfigurationData
@@ -341,7 +342,7 @@ namespace Veltano.PluManager
 		    result.SerialNumber = (byte[]) regKey.GetValue(@"\Serial");
 		    if (result.SerialNumber == null)
 			    return null;
-		    byte[] val = (byte[]) regKey.GetValue(@"\Key");
+		    result.Key = (byte[]) regKey.GetValue(@"\Key");
 		    return result;
 	    }
 
@@ -356,7 +357,11 @@ namespace Veltano.PluManager
 				@"Software\telos EDV Systementwicklung GmbH\PluManager\Device");
 			if (regKey == null)
 			{
+				return;
 			}
+			regKey.SetValue(@"\Serial", value.SerialNumber);
+			regKey.SetValue(@"\Key", value.Key);
+			regKey.Close();
 		}
 
 	    public static String GetMachineGuid()
@@ -573,6 +578,7 @@ namespace Veltano.PluManager
 						SetClerkPassword(bg_worker_event_args);
 						break;
 					case COMMUNICATION_COMMAND.PAIRING_SESSION:
+						StartPairingSession(bg_worker_event_args);
 						break;
 					case COMMUNICATION_COMMAND.ECHO_MESSAGE:
 						SendEchoMessage(bg_worker_event_args);
@@ -1767,13 +1773,35 @@ namespace Veltano.PluManager
 				byte[] desKey;
 				int devType;
 				PairedDevice newPairedDevice = new PairedDevice();
-				// Two sequence numbers are used, one for the key exchange and one afterwards. The
-				// new device is saved only after the exchange returns.
+				// Two sequence numbers are used, one for the key exchange and one for the encrypted
+				// session key. The new device is saved only after both exchanges return.
 				UInt32 sequence = GetSequenceNo();
 				m_communication.DeviceIntroductionAndKeyExchange(sequence,
 					GetMachineGuid(), out desKey, out devType,
 					out newPairedDevice.SerialNumber);
 				sequence = GetSequenceNo();
+				// desKey and devType hold the register's RSA public key: modulus and exponent.
+				byte[] sessionKey, keyCheckValue;
+				using (TripleDES tdes = TripleDES.Create())
+				{
+					tdes.KeySize = 128;
+					tdes.GenerateKey();
+					sessionKey = tdes.Key;
+					tdes.Mode = CipherMode.ECB;
+					tdes.Padding = PaddingMode.None;
+					// Key check value: the first 3 bytes of a zero block encrypted with the key.
+					keyCheckValue = tdes.CreateEncryptor().TransformFinalBlock(new byte[8], 0, 8).Take(3).ToArray();
+				}
+				byte[] exponent = BitConverter.GetBytes(devType).Reverse().SkipWhile(b => b == 0).ToArray();
+				byte[] keyEncrypted;
+				using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider())
+				{
+					rsa.ImportParameters(new RSAParameters { Modulus = desKey, Exponent = exponent });
+					keyEncrypted = rsa.Encrypt(sessionKey, false);
+				}
+				m_communication.SendEncrytedKeyGeneratingMessage(sequence, GetMachineGuid(),
+					newPairedDevice.SerialNumber, keyEncrypted, keyCheckValue);
+				newPairedDevice.Key = sessionKey;
 				bg_worker_event_args.Result = COMMUNICATION_STATE.COMPLETED;
 				SetPairedDevice(newPairedDevice);
 			}
@@ -1787,6 +1815,10 @@ namespace Veltano.PluManager
 			try
 			{
 				UInt32 sequence = GetSequenceNo();
+				PairedDevice pairedDevice = GetPairedDevice();
+				if (pairedDevice == null)
+					throw new InvalidOperationException(CommunicationManagerRes.NO_PAIRED_DEVICE);
+				m_communication.EchoMessage(sequence, GetMachineGuid(), pairedDevice.SerialNumber);
 				bg_worker_event_args.Result = COMMUNICATION_STATE.COMPLETED;
 			}
 			catch (Exception e)

@@ -5,8 +5,8 @@
 # CommunicationManager.GetMachineGuid reads (a Mono registry of its own, MONO_REGISTRY_PATH),
 # and starts socat with a pseudo-terminal whose library end is linked as $ECR_PORT
 # (default /dev/ttyS77, so that SerialPort.GetPortNames lists it) and whose other end is the
-# stand-in's standard input and output. COMMAND runs with ECR_PORT, MONO_REGISTRY_PATH and
-# LD_PRELOAD (the shim) set.
+# stand-in's standard input and output. COMMAND runs with ECR_PORT, ECR_STATE (where the
+# stand-in writes the session key it takes), MONO_REGISTRY_PATH and LD_PRELOAD (the shim) set.
 set -u
 cd "$(dirname "$0")/.."
 run=$PWD/stubs/.run
@@ -22,10 +22,11 @@ mkdir -p "$guid_dir"
 printf '<values><value name="MachineGuid" type="string">%s</value></values>\n' \
   "$(cat /proc/sys/kernel/random/uuid)" >"$guid_dir/values.xml"
 
-rm -f "$ECR_PORT"
+export ECR_STATE=$run
+rm -f "$ECR_PORT" "$ECR_STATE/session.key"
 socat pty,raw,echo=0,link="$ECR_PORT" EXEC:"mono $run/register/EcrStandIn.exe" 2>"$run/register.log" &
 line_pid=$!
-for _ in $(seq 100); do [ -e "$ECR_PORT" ] && break; sleep 0.1; done
+for _ in $(seq 300); do grep -qs '^ready' "$run/register.log" && [ -e "$ECR_PORT" ] && break; sleep 0.1; done
 [ -e "$ECR_PORT" ] || { echo "with-register: $ECR_PORT did not appear" >&2; kill $line_pid; exit 1; }
 
 LD_PRELOAD=$run/ioctl_shim.so "$@"

@@ -198,6 +198,9 @@ namespace Veltano.PluManager.Tests
 
             Assert.Equal(COMMUNICATION_MESSAGE.EXCEPTION, result.Message);
             Assert.IsType<EcrCommunicationException>(result.Exception);
+            // The register still answers the requests sent before the cancel took hold; a caller's
+            // next command comes after those replies have landed.
+            System.Threading.Thread.Sleep(500);
             Register.Ok(COMMUNICATION_COMMAND.GET_FIRMWARE_INFO);
         }
     }

@@ -57,6 +57,15 @@ namespace Veltano.PluManager.Communication {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to No cash register is paired yet. Run a pairing session first..
+        /// </summary>
+        internal static string NO_PAIRED_DEVICE {
+            get {
+                return ResourceManager.GetString("NO_PAIRED_DEVICE", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to No recycle fee.
         /// </summary>
         internal static string NO_RECYCLE {

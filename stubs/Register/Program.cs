@@ -18,6 +18,7 @@ namespace EcrStandIn
             m_input = Console.OpenStandardInput();
             Stream output = Console.OpenStandardOutput();
             Register register = new Register();
+            Console.Error.WriteLine("ready");
 
             try
             {

@@ -44,6 +44,7 @@ namespace EcrStandIn
             for (int i = 0; i < BARCODE_START_CODES; i++)
                 m_barcode_types[i] = (byte)(i % 3);
             InitTables();
+            InitPairing();
         }
 
         /// <summary>
