@@ -66,8 +66,8 @@ namespace Veltano.PluManager
             // than 21 characters overruns into the price or past the array; the copy length
             // assumes one byte per character.
             Array.Copy(Encoding.GetEncoding("ISO-8859-2").GetBytes(Name), 0, data, 0, Name.Length);
-            // Price is stored in hundredths, rounded, little-endian: 12.34 gives 1234, written as
-            // D2 04 00 00.
+            // Price is stored in hundredths, little-endian: 12.34 gives 1234, written as D2 04 00
+            // 00.
             int price = (int)Math.Round(UnitPrice * 100);
             Array.Copy(new byte[] { (byte)price, (byte)(price >> 8), 
                         (byte)(price >> 16) , (byte)(price >> 24) }, 0, data, 21, 4);
