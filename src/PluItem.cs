@@ -361,8 +361,8 @@ namespace Veltano.PluManager
 
             
             // Field order differs from ToString, and every field, the last included, ends with
-            // ';'. Price is in hundredths, with the fraction dropped by the int cast.
-            return string.Format("{0};{1};{2};{3};{4};{5};{6};{7};{8};{9};", Index, IsUsed, Name, (int)(UnitPrice * 100), ProductGroup, Barcode, Stock, StockDiff, RecyclePackage, Tax);                   
+            // ';'. Price is in hundredths, rounded to the nearest one.
+            return string.Format("{0};{1};{2};{3};{4};{5};{6};{7};{8};{9};", Index, IsUsed, Name, (int)Math.Round(UnitPrice * 100), ProductGroup, Barcode, Stock, StockDiff, RecyclePackage, Tax);                   
         }
 
         /// <summary>
@@ -448,7 +448,7 @@ namespace Veltano.PluManager
             Array.Copy(Encoding.Default.GetBytes(Name), 0, bytes, 0x00, 10);
             bytes[0x0A] = Misc;
             bcdTmp = new byte[3];
-            DataConvertor.DecimalToBCD((int)(UnitPrice*100), ref bcdTmp);
+            DataConvertor.DecimalToBCD((int)Math.Round(UnitPrice*100), ref bcdTmp);
             Array.Copy(bcdTmp, 0, bytes, 0x0B, 3);
             // Takes the first six characters of the barcode text, so the barcode needs at least
             // six digits; 5901234123457 is sent as "590123".

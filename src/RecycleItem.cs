@@ -57,7 +57,7 @@ namespace Veltano.PluManager
 
         public string ToCsvString()
         {
-            return String.Format("{0};{1};{2};", Index, (int)(UnitPrice * 100), Name);
+            return String.Format("{0};{1};{2};", Index, (int)Math.Round(UnitPrice * 100), Name);
         }
         public byte[] GetBytes()
         {

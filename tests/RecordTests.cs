@@ -77,6 +77,20 @@ namespace Veltano.PluManager.Tests
         }
 
         [Fact]
+        public void PriceText_AndShortRecord_RoundToTheNearestHundredth()
+        {
+            PluItem item = Sample();
+            item.Name = "Żółty ser twardy";
+            item.UnitPrice = 0.29;
+            Assert.Equal("29", item.ToCsvString().Split(';')[3]);
+            Assert.Equal(new byte[] { 0, 0, 0x29 }, item.GetShortBytes().Skip(0x0B).Take(3).ToArray());
+
+            RecycleItem recycle = new RecycleItem();
+            recycle.UnitPrice = 0.29;
+            Assert.Equal("29", recycle.ToCsvString().Split(';')[1]);
+        }
+
+        [Fact]
         public void PluInfo_EachRecordStaysItsOwnAndOnlyFlagOneIsSold()
         {
             List<byte> data = new List<byte>();
