@@ -1446,6 +1446,8 @@ namespace Veltano.PluManager
 			try
 			{
 				ImageInfo(bg_worker_event_args);
+				if ((COMMUNICATION_STATE)bg_worker_event_args.Result == COMMUNICATION_STATE.FAILED)
+					return;
 				for (int i = 0; i * m_receipt_image_chunk < m_image_array.Length; i++)
 				{
 					m_communication.ImageDownload(out buff, (byte)i);

@@ -77,5 +77,16 @@ namespace Veltano.PluManager.Tests
             Register.Ok(COMMUNICATION_COMMAND.IMAGE_DOWNLOAD);
             Assert.Equal(image, Manager.ImageData);
         }
+
+        [Fact]
+        public void ImageDownload_StopsWithTheSizeStepsFailure()
+        {
+            // A fresh pseudo-terminal with nothing on its other end: the size step fails.
+            CommunicationManager manager = new CommunicationManager("/dev/ptmx");
+            CommunicationManager.CommunicationManagerCompletedEventArgs result = Register.Run(manager, COMMUNICATION_COMMAND.IMAGE_DOWNLOAD, null, null);
+
+            Assert.Equal(COMMUNICATION_MESSAGE.EXCEPTION, result.Message);
+            Assert.IsType<EcrCommunicationException>(result.Exception);
+        }
     }
 }
