@@ -7,6 +7,8 @@
 # (default /dev/ttyS77, so that SerialPort.GetPortNames lists it) and whose other end is the
 # stand-in's standard input and output. COMMAND runs with ECR_PORT, ECR_STATE (where the
 # stand-in writes the session key it takes), MONO_REGISTRY_PATH and LD_PRELOAD (the shim) set.
+# ECR_SOLD, if the caller sets it, reaches the stand-in as it is: the comma-separated PLU
+# numbers (from 0) that hold sales; unset means PLU 5, empty means none.
 set -u
 cd "$(dirname "$0")/.."
 run=$PWD/stubs/.run

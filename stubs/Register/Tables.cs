@@ -49,7 +49,9 @@ namespace EcrStandIn
             ProgramPlu(0, "Bread", 250, 5900000000004, 1, 1);
             ProgramPlu(1, "Milk 3.2%", 129, 5900000000011, 1, 2);
             ProgramPlu(5, "Water", 99, 5900000000028, 2, 1);
-            m_plus[5].Sold = true;
+            // ECR_SOLD lists the PLU numbers, from 0, that hold sales: unset means 5, empty means none.
+            foreach (string number in (Environment.GetEnvironmentVariable("ECR_SOLD") ?? "5").Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+                m_plus[int.Parse(number)].Sold = true;
             ProgramPlu(120, "Coffee", 1200, 5900000000035, 2, 1);
         }
 
