@@ -340,9 +340,10 @@ namespace Veltano.PluManager
 		    // A paired device is reported only when the Serial value exists. Without it the result
 		    // is null.
 		    result.SerialNumber = (byte[]) regKey.GetValue(@"\Serial");
+		    result.Key = (byte[]) regKey.GetValue(@"\Key");
+		    regKey.Close();
 		    if (result.SerialNumber == null)
 			    return null;
-		    result.Key = (byte[]) regKey.GetValue(@"\Key");
 		    return result;
 	    }
 
@@ -373,6 +374,7 @@ namespace Veltano.PluManager
 			// MachineGuid
 			string defaultStr = "1234567890123";
 			string val = (string) regKey.GetValue("MachineGuid", defaultStr);
+			regKey.Close();
 			// Returns the last 13 characters of the MachineGuid value. If the value is missing,
 			// the 13-character default is used.
 			return val.Substring(val.Length - 13, 13);
@@ -480,6 +482,7 @@ namespace Veltano.PluManager
 				switch (m_current_cmd)
 				{
 					case COMMUNICATION_COMMAND.NONE:
+						bg_worker_event_args.Result = COMMUNICATION_STATE.COMPLETED;
 						break;
 					case COMMUNICATION_COMMAND.SYNC_TIME_DATE:
 						SyncTimeDate(bg_worker_event_args);
@@ -931,13 +934,13 @@ namespace Veltano.PluManager
 					}
 				}
 				// A slice is sent only if at least one of its items changed. Slots of unchanged
-				// items keep whatever bytes the buffer already held.
+				// items are left zero, and the buffer is cleared for the next slice.
 				if (cnt > 0)
                 {
                     m_communication.SetPluItemsRange(buffer);
 					cnt = 0;
 				}
-				buffer.Initialize();
+				Array.Clear(buffer, 0, buffer.Length);
 				progress = (double) j / slices * 100;
 				UpdateProgressBar(Convert.ToInt32(progress));
 			}
@@ -1383,9 +1386,8 @@ namespace Veltano.PluManager
                 cmce.CompletedCommand = m_current_cmd;
                 // The command is cleared only when a completion handler is attached.
                 m_current_cmd = COMMUNICATION_COMMAND.NONE;                
-                // Result is cast without a check. Each command handler sets COMPLETED or FAILED.
-                // Cases that set nothing, such as NONE, leave Result null, and the unboxing cast
-                // throws.
+                // Result is cast without a check. Each command handler sets COMPLETED or FAILED,
+                // and NONE sets COMPLETED.
                 if ((COMMUNICATION_STATE)bg_worker_event_args.Result == COMMUNICATION_STATE.COMPLETED)
                 {
                     cmce.Message = COMMUNICATION_MESSAGE.COMMUNCATION_SUCCESSFUL;
@@ -1852,9 +1854,12 @@ namespace Veltano.PluManager
         {
             if (m_bg_worker.IsBusy)
             {
-                m_event_args.Message = COMMUNICATION_MESSAGE.UPDATE_PROGRESSBAR;
-                m_event_args.Progress = progress;
-                m_bg_worker.ReportProgress(m_event_args.Progress, m_event_args);
+                // Each report gets its own args, as the UI thread reads them while the worker goes
+                // on.
+                SerialCommunication.SerialEventArgs args = new SerialCommunication.SerialEventArgs();
+                args.Message = COMMUNICATION_MESSAGE.UPDATE_PROGRESSBAR;
+                args.Progress = progress;
+                m_bg_worker.ReportProgress(args.Progress, args);
             }
         }
 		/// <summary>

@@ -578,6 +578,10 @@ namespace Veltano.PluManager
             }
             catch (TimeoutException t_exc)
             {
+                // A cancelled read goes on as the TimeoutException ReadByte threw, so that
+                // SendCommandArray and the callers can tell it from a failure.
+                if (m_cancel_pending)
+                    throw;
                 throw new EcrCommunicationException(true,
                     LowLevelCommunicationRes.TRANSMISSION_ERROR,
                     LowLevelCommunicationRes.TIME_OUT,
@@ -717,6 +721,8 @@ namespace Veltano.PluManager
             }
             catch (TimeoutException t_exc)
             {
+                if (m_cancel_pending)
+                    throw;
                 throw new EcrCommunicationException(LowLevelCommunicationRes.TRANSMISSION_ERROR, 
                     LowLevelCommunicationRes.TIME_OUT, 
                     "Function: ReceiveCommand() / TimeoutException " + t_exc.StackTrace);
@@ -820,6 +826,8 @@ namespace Veltano.PluManager
                 while (m_port.BytesToWrite != 0 && DateTime.Now < tout && m_port.BytesToRead == 0);
 
                 r = ReceiveErrorSequence();
+                if (r == ErrorCode.TRANSMISSION_ERROR)
+                    --m_retries;
             }
             catch (TimeoutException)
             {
@@ -829,6 +837,7 @@ namespace Veltano.PluManager
                     return ErrorCode.OK;
 
                 // Communication error
+                --m_retries;
                 r = ErrorCode.TRANSMISSION_ERROR;
             }
             catch (Exception exc)

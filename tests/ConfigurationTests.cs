@@ -190,6 +190,12 @@ namespace Veltano.PluManager.Tests
         }
 
         [Fact]
+        public void None_CompletesAsSuccessful()
+        {
+            Assert.Equal(COMMUNICATION_MESSAGE.COMMUNCATION_SUCCESSFUL, Register.Run(COMMUNICATION_COMMAND.NONE).Message);
+        }
+
+        [Fact]
         public void Cancel_EndsTheCommandAndTheLineStaysUsable()
         {
             List<CommunicationManager.CommunicationManagerEventArgs> changes = new List<CommunicationManager.CommunicationManagerEventArgs>();
@@ -198,8 +204,8 @@ namespace Veltano.PluManager.Tests
 
             Assert.Equal(COMMUNICATION_MESSAGE.EXCEPTION, result.Message);
             Assert.IsType<EcrCommunicationException>(result.Exception);
-            // The register still answers the requests sent before the cancel took hold; a caller's
-            // next command comes after those replies have landed.
+            // The register still answers the request sent before the cancel took hold; a caller's
+            // next command comes after that reply has landed.
             System.Threading.Thread.Sleep(500);
             Register.Ok(COMMUNICATION_COMMAND.GET_FIRMWARE_INFO);
         }
