@@ -80,9 +80,9 @@ namespace Veltano.PluManager
         }
 
         /// <summary>
-        /// Builds the comparison key. It keeps ASCII letters and digits plus chars whose low byte
-        /// passes IsPolishChar, uppercased and cut to one byte each. "Ab-1 c" gives "AB1C"; a name
-        /// with nothing kept gives null.
+        /// Builds the comparison key. It keeps ASCII letters and digits plus chars whose
+        /// Windows-1250 byte passes IsPolishChar, uppercased, one Windows-1250 byte each. "Ab-1 c"
+        /// gives "AB1C"; a name with nothing kept gives null.
         /// </summary>
         private byte[] GetRealName(string name)
         {
@@ -92,12 +92,13 @@ namespace Veltano.PluManager
             if (name.Length > 0)
             {
                 for (int i = 0; i < name.Length; i++) {
+                    byte[] letter = Encoding.GetEncoding(1250).GetBytes(new char[] { name[i], char.ToUpper(name[i]) });
                     if ((name[i] >= '0' && name[i] <= '9') ||
                         (name[i] >= 'A' && name[i] <= 'Z') ||
                         (name[i] >= 'a' && name[i] <= 'z') ||
-                        (IsPolishChar((byte)name[i]) == true))
+                        (IsPolishChar(letter[0]) == true))
                     {
-                        nameBuffer[ptr++] = (byte)char.ToUpper(name[i]);
+                        nameBuffer[ptr++] = letter[1];
                     }
                 }
             }
@@ -282,10 +283,11 @@ namespace Veltano.PluManager
         /// <param name="item">Kolejny obiekt klasy PluItem</param>
         public PluItem(PluItem item)
         {
-            // Misc is not copied, so a copy reports Misc 0 while IsUsed and Department are carried
-            // over. Name passes through the setter again and is re-normalised.
+            // Misc is copied first, then IsUsed and Department are carried over as they are. Name
+            // passes through the setter again and is re-normalised.
             Index = item.Index;
             Name = item.Name;
+            Misc = item.Misc;
             Barcode = item.Barcode;
             Department = item.Department;
             IsModified = item.IsModified;
@@ -373,12 +375,12 @@ namespace Veltano.PluManager
         {
             List<byte> byteList = new List<byte>();
             // Fields go out as decimal text in the system ANSI code page, each followed by ';'.
-            // Price is the double times 100 in current-culture format, without the int cast used
-            // elsewhere. Tax and RecyclePackage are not included.
+            // Price is in hundredths, rounded to the nearest one as elsewhere. Tax and
+            // RecyclePackage are not included.
             byteList.AddRange(Encoding.Default.GetBytes(Index.ToString() + ';'));
             byteList.AddRange(Encoding.Default.GetBytes(Name + ';'));
             byteList.AddRange(Encoding.Default.GetBytes(Misc.ToString() + ';'));
-            byteList.AddRange(Encoding.Default.GetBytes((UnitPrice * 100).ToString() + ';'));
+            byteList.AddRange(Encoding.Default.GetBytes(((int)Math.Round(UnitPrice * 100)).ToString() + ';'));
             byteList.AddRange(Encoding.Default.GetBytes(Barcode.ToString() + ';'));
             byteList.AddRange(Encoding.Default.GetBytes(Stock.ToString() + ';'));
             byteList.AddRange(Encoding.Default.GetBytes(StockDiff.ToString() + ';'));
@@ -443,16 +445,16 @@ namespace Veltano.PluManager
             byte[] bytes = new byte[0x18];
             byte[] bcdTmp;
 
-            // Uses the system ANSI code page, unlike the full record. The name must encode to at
-            // least 10 bytes or Array.Copy throws; longer names keep only their first 10 bytes.
-            Array.Copy(Encoding.Default.GetBytes(Name), 0, bytes, 0x00, 10);
+            // Uses the system ANSI code page, unlike the full record. Longer names keep only their
+            // first 10 bytes, and shorter ones are zero padded.
+            Array.Copy(Encoding.Default.GetBytes(Name), 0, bytes, 0x00, Math.Min(Encoding.Default.GetBytes(Name).Length, 10));
             bytes[0x0A] = Misc;
             bcdTmp = new byte[3];
             DataConvertor.DecimalToBCD((int)Math.Round(UnitPrice*100), ref bcdTmp);
             Array.Copy(bcdTmp, 0, bytes, 0x0B, 3);
-            // Takes the first six characters of the barcode text, so the barcode needs at least
-            // six digits; 5901234123457 is sent as "590123".
-            Array.Copy(Encoding.Default.GetBytes(Barcode.ToString()), 0, bytes, 0x0E, 6);
+            // Takes the first six characters of the barcode text, zero padded when shorter;
+            // 5901234123457 is sent as "590123".
+            Array.Copy(Encoding.Default.GetBytes(Barcode.ToString()), 0, bytes, 0x0E, Math.Min(Barcode.ToString().Length, 6));
             bcdTmp = new byte[4];
             DataConvertor.DecimalToBCD(Stock, ref bcdTmp);
             Array.Copy(bcdTmp, 0, bytes, 0x14, 4);

@@ -125,9 +125,10 @@ namespace Veltano.PluManager
                 item.StockDiff = int_val;
                 int.TryParse(parts[7], out int_val);
                 item.ProductGroup = int_val;
-                byte.TryParse(parts[9], out byte_val);
+                // Tax and recycle package are fields 9 and 10; a shorter line gives 0 for them.
+                byte.TryParse(parts.Length > 9 ? parts[9] : "", out byte_val);
                 item.Tax = byte_val;
-                int.TryParse(parts[10], out int_val);
+                int.TryParse(parts.Length > 10 ? parts[10] : "", out int_val);
                 item.RecyclePackage = int_val;
                 items.Add(item);
             }

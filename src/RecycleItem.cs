@@ -63,9 +63,8 @@ namespace Veltano.PluManager
         {
             byte[] data = new byte[25];
             // Name bytes fill offsets 0 to 20 and the price sits at 21 to 24, so a name longer
-            // than 21 characters overruns into the price or past the array; the copy length
-            // assumes one byte per character.
-            Array.Copy(Encoding.GetEncoding("ISO-8859-2").GetBytes(Name), 0, data, 0, Name.Length);
+            // than 21 characters is cut to 21; the copy length assumes one byte per character.
+            Array.Copy(Encoding.GetEncoding("ISO-8859-2").GetBytes(Name), 0, data, 0, Math.Min(Name.Length, 21));
             // Price is stored in hundredths, little-endian: 12.34 gives 1234, written as D2 04 00
             // 00.
             int price = (int)Math.Round(UnitPrice * 100);

@@ -17,14 +17,14 @@ namespace Veltano.PluManager
         public byte[] GetBytes()
         {
             // The offsets step by 14: 0, 14, 28, 42 and 56. So 56 + 14 = 70. An empty string
-            // writes nothing and leaves its field all zeros.
+            // writes nothing and leaves its field all zeros, and longer text is cut to 14 bytes.
             byte[] data = new byte[70];
 
-            Array.Copy(Encoding.GetEncoding("ISO-8859-2").GetBytes(FirmwareName), 0, data, 0,Encoding.GetEncoding("ISO-8859-2").GetBytes(FirmwareName).Length);
-            Array.Copy(Encoding.GetEncoding("ISO-8859-2").GetBytes(PersonelName), 0, data, 14,Encoding.GetEncoding("ISO-8859-2").GetBytes(PersonelName).Length);
-            Array.Copy(Encoding.GetEncoding("ISO-8859-2").GetBytes(Surname), 0, data, 28, Encoding.GetEncoding("ISO-8859-2").GetBytes(Surname).Length);
-            Array.Copy(Encoding.GetEncoding("ISO-8859-2").GetBytes(TelNo), 0, data, 42, Encoding.GetEncoding("ISO-8859-2").GetBytes(TelNo).Length);
-            Array.Copy(Encoding.GetEncoding("ISO-8859-2").GetBytes(TelNo2), 0, data, 56, Encoding.GetEncoding("ISO-8859-2").GetBytes(TelNo2).Length);
+            Array.Copy(Encoding.GetEncoding("ISO-8859-2").GetBytes(FirmwareName), 0, data, 0,Math.Min(Encoding.GetEncoding("ISO-8859-2").GetBytes(FirmwareName).Length, 14));
+            Array.Copy(Encoding.GetEncoding("ISO-8859-2").GetBytes(PersonelName), 0, data, 14,Math.Min(Encoding.GetEncoding("ISO-8859-2").GetBytes(PersonelName).Length, 14));
+            Array.Copy(Encoding.GetEncoding("ISO-8859-2").GetBytes(Surname), 0, data, 28, Math.Min(Encoding.GetEncoding("ISO-8859-2").GetBytes(Surname).Length, 14));
+            Array.Copy(Encoding.GetEncoding("ISO-8859-2").GetBytes(TelNo), 0, data, 42, Math.Min(Encoding.GetEncoding("ISO-8859-2").GetBytes(TelNo).Length, 14));
+            Array.Copy(Encoding.GetEncoding("ISO-8859-2").GetBytes(TelNo2), 0, data, 56, Math.Min(Encoding.GetEncoding("ISO-8859-2").GetBytes(TelNo2).Length, 14));
             return data;
         }
     }

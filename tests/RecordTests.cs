@@ -58,11 +58,13 @@ namespace Veltano.PluManager.Tests
         {
             string text = "0;Milk;13;129;5900000000001;10;1;3;x;2;4\n" +
                           "9;Bread;0;250;0;0;0;0;x;1;0\n" +
+                          "10;Nine;8;1;0;0;0;0;x\n" +
+                          "11;Ten;8;1;0;0;0;0;x;3\n" +
                           "short;line\n" +
                           "20;Never;0;1;0;0;0;0;x;1;0\n";
             List<PluItem> items = PluParser.ParseCsv(new List<byte>(Encoding.GetEncoding("ISO-8859-2").GetBytes(text)));
 
-            Assert.Equal(2, items.Count);
+            Assert.Equal(4, items.Count);
             Assert.Equal(1, items[0].Index);
             Assert.Equal("Milk", items[0].Name);
             Assert.True(items[0].IsUsed);
@@ -74,6 +76,10 @@ namespace Veltano.PluManager.Tests
             Assert.Equal(4, items[0].RecyclePackage);
             Assert.Equal(10, items[1].Index);
             Assert.False(items[1].IsUsed);
+            Assert.Equal(0, items[2].Tax);
+            Assert.Equal(0, items[2].RecyclePackage);
+            Assert.Equal(3, items[3].Tax);
+            Assert.Equal(0, items[3].RecyclePackage);
         }
 
         [Fact]
@@ -88,6 +94,49 @@ namespace Veltano.PluManager.Tests
             RecycleItem recycle = new RecycleItem();
             recycle.UnitPrice = 0.29;
             Assert.Equal("29", recycle.ToCsvString().Split(';')[1]);
+        }
+
+        [Fact]
+        public void PluCopy_ShortRecordAndByteList_KeepWhatTheItemHolds()
+        {
+            PluItem read = Sample();
+            read.Name = "Tea";
+            read.Misc = 0x0D;
+            read.Barcode = 123;
+            read.UnitPrice = 1.234;
+            PluItem copy = new PluItem(read);
+
+            byte[] record = copy.GetShortBytes();
+            Assert.Equal("Tea\0\0\0\0\0\0\0", Encoding.ASCII.GetString(record, 0, 10));
+            Assert.Equal(0x0D, record[0x0A]);
+            Assert.Equal("123\0\0\0", Encoding.ASCII.GetString(record, 0x0E, 6));
+            string[] fields = Encoding.Default.GetString(copy.GetBytesList().ToArray()).Split(';');
+            Assert.Equal("13", fields[2]);
+            Assert.Equal("123", fields[3]);
+        }
+
+        [Fact]
+        public void FixedTextRecords_CutEachFieldToItsWidthAndLeaveAMissingOneZero()
+        {
+            MerchantAddressInfo address = new MerchantAddressInfo { StreetName = new string('s', 50), BuildingNumber = new string('b', 20),
+                PostalCode = "12345678", PlaceName = new string('p', 50), PostOffice = new string('o', 50) };
+            Assert.Equal(new string('s', 40) + new string('b', 15) + new string('\0', 15) + "12345" + new string('p', 40) + new string('o', 40),
+                Encoding.ASCII.GetString(address.GetBytes()));
+
+            ServiceData service = new ServiceData { FirmwareName = new string('f', 20), PersonelName = new string('n', 20),
+                Surname = new string('s', 20), TelNo = new string('1', 20), TelNo2 = new string('2', 20) };
+            Assert.Equal(new string('f', 14) + new string('n', 14) + new string('s', 14) + new string('1', 14) + new string('2', 14),
+                Encoding.ASCII.GetString(service.GetBytes()));
+
+            UserInfo user = new UserInfo { TaxIdentityNumber = "123-456-78-90", UserName = new string('u', 85), HeadofTaxOffice = new string('h', 12), CashNo = "123" };
+            Assert.Equal("123-456-78" + new string('u', 80) + new string('h', 10) + "12", Encoding.ASCII.GetString(user.GetBytes()));
+
+            MerchantInfo merchant = new MerchantInfo { ServiceProvider = new string('p', 12), PersonelNameSurname = new string('n', 45), PersonelLicenceId = new string('l', 9) };
+            Assert.Equal(new string('p', 10) + new string('n', 40) + new string('l', 8), Encoding.ASCII.GetString(merchant.GetBytes()));
+
+            byte[] recycle = new RecycleItem { Name = new string('r', 30), UnitPrice = 0.5 }.GetBytes();
+            Assert.Equal(new string('r', 21), Encoding.ASCII.GetString(recycle, 0, 21));
+            Assert.Equal(50, recycle[21]);
         }
 
         [Fact]
