@@ -20,7 +20,8 @@ namespace Veltano.PluManager
         {
             // Field widths come from the gaps between offsets: street 40, building 15, apartment
             // 15, postal code 5, place 40, post office 40. For example, 115 + 40 = 155. Longer
-            // text is cut to its field's width, and a missing apartment number leaves its field zero.
+            // text is cut to its field's width, and a missing apartment number leaves its field
+            // zero.
             byte[] data = new byte[155];
 
             Array.Copy(Encoding.GetEncoding("ISO-8859-2").GetBytes(StreetName), 0, data, 0,  Math.Min(Encoding.GetEncoding("ISO-8859-2").GetBytes(StreetName).Length, 40));

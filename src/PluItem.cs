@@ -283,8 +283,8 @@ namespace Veltano.PluManager
         /// <param name="item">Kolejny obiekt klasy PluItem</param>
         public PluItem(PluItem item)
         {
-            // Misc is copied first, then IsUsed and Department are carried over as they are. Name
-            // passes through the setter again and is re-normalised.
+            // Misc is copied before IsUsed and Department, which are then carried over as they are.
+            // Name passes through the setter again and is re-normalised.
             Index = item.Index;
             Name = item.Name;
             Misc = item.Misc;
