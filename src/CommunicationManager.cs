@@ -328,8 +328,6 @@ namespace Veltano.PluManager
 	    public static PairedDevice GetPairedDevice()
 	    {
 		    RegistryKey regKey;
-		    byte[] desKey = Encoding.Default.GetBytes(
-			    "DES_KEY_PLACEHOLDER");
 		    regKey = Registry.CurrentUser.OpenSubKey(
 			    @"Software\telos EDV Systementwicklung GmbH\PluManager\Device");
 		    if (regKey == null)
@@ -352,8 +350,6 @@ namespace Veltano.PluManager
 			if (value.SerialNumber == null || value.Key == null)
 				return;
 			RegistryKey regKey;
-			byte[] desKey = Encoding.Default.GetBytes(
-				"DES_KEY_PLACEHOLDER");
 			regKey = Registry.CurrentUser.CreateSubKey(
 				@"Software\telos EDV Systementwicklung GmbH\PluManager\Device");
 			if (regKey == null)
@@ -843,45 +839,39 @@ namespace Veltano.PluManager
 			}
 			else
 			{
-				long serial;
-				long barcode;
-				long dept;
-				long barcode_type;
-				long name_addr;
-				long firstItem;
-				long lastItem;
+				long min;
+				long max;
+				long count;
+				long sold_min;
+				long sold_max;
+				long sold_count;
+				long plu_count;
 
 				try
 				{
 					m_communication.GetPluStats(
-						out barcode,
-						out barcode_type,
-						out name_addr,
-						out serial,
-						out dept,
-						out firstItem,
-						out lastItem);
-
-					// a merge could cause to shift first item and/or
-					// last item away from one to another direction
-
-					firstItem = PluItemsList.Min(i => i.Index) - 1;
-					lastItem = PluItemsList.Max(i => i.Index) - 1;
+						out min,
+						out max,
+						out count,
+						out sold_min,
+						out sold_max,
+						out sold_count,
+						out plu_count);
 
 					m_communication.ChangeUartSpeed(BAUDRATE.BAUDRATE_115200);
 					// Reads the items already on the device at the higher baud rate. The speed is
 					// set back to 9600 in the finally block.
-					List<PluItemInfo> lpii = m_communication.GetPluInfo(barcode, barcode_type);
+					List<PluItemInfo> pluInfoList = m_communication.GetPluInfo(min, max);
 					var overlappingBarcodes = PluItemsList.
 						Select(item => item.Barcode).
 						Intersect(
-							from itemInfo in lpii
+							from itemInfo in pluInfoList
 							where itemInfo.IsSold
 							select itemInfo.Barcode);
 					var overlappingPluNumbers = PluItemsList.
 						Select(item => item.Index).
 						Intersect(
-							from itemInfo in lpii
+							from itemInfo in pluInfoList
 							where itemInfo.IsSold
 							select itemInfo.Index);
 					// The upload stops if any barcode or PLU number in the list matches a device
@@ -1432,9 +1422,9 @@ namespace Veltano.PluManager
 		{
 			try
 			{
-				int byte_count, flag;
-				m_communication.GetImageInfo(out byte_count, out flag);
-				m_image_array = new byte[byte_count * flag / 8];
+				int width, height;
+				m_communication.GetImageInfo(out width, out height);
+				m_image_array = new byte[width * height / 8];
 				bg_worker_event_args.Result = COMMUNICATION_STATE.COMPLETED;
 			}
 			catch (Exception e)
@@ -1444,7 +1434,7 @@ namespace Veltano.PluManager
 		}
 		void ImageDownload(DoWorkEventArgs bg_worker_event_args)
 		{
-			byte[] buff = new byte[m_receipt_image_chunk];
+			byte[] buff;
 			try
 			{
 				ImageInfo(bg_worker_event_args);
@@ -1471,10 +1461,9 @@ namespace Veltano.PluManager
 			buff = new byte[m_receipt_image_chunk + 1];
 			try
 			{
-				int size, byte_count;
-				// The second value returned is used as bits per unit, and the total image byte
-				// count is size * byte_count / 8.
-				m_communication.GetImageInfo(out size, out byte_count);
+				int width, height;
+				// The image holds one bit per pixel, so its byte count is width * height / 8.
+				m_communication.GetImageInfo(out width, out height);
 				while (true)
 				{
 					// The first byte of each packet carries the chunk index and the image bytes
@@ -1482,9 +1471,9 @@ namespace Veltano.PluManager
 					// byte, so the loop counts at most 256 chunks.
 					buff[0] = (byte)(i);
 					// Bytes still missing after this chunk, negative while more chunks remain.
-					// Example: size 384, byte_count 64 gives 3072 bytes; for chunk 5, 6*512-3072 =
-					// 0, so the sixth chunk is full and is the last one sent.
-					int last = (i + 1) * m_receipt_image_chunk - size * byte_count / 8;
+					// Example: width 384, height 64 gives 3072 bytes; for chunk 5, 6*512-3072 = 0,
+					// so the sixth chunk is full and is the last one sent.
+					int last = (i + 1) * m_receipt_image_chunk - width * height / 8;
 					if (last >= 0)
 					{
 						// In the last chunk only chunk size minus last bytes are copied, and the
@@ -1774,17 +1763,16 @@ namespace Veltano.PluManager
 		{
 			try
 			{
-				byte[] desKey;
-				int devType;
+				byte[] publicKeyModulus;
+				int publicKeyExponent;
 				PairedDevice newPairedDevice = new PairedDevice();
 				// Two sequence numbers are used, one for the key exchange and one for the encrypted
 				// session key. The new device is saved only after both exchanges return.
 				UInt32 sequence = GetSequenceNo();
 				m_communication.DeviceIntroductionAndKeyExchange(sequence,
-					GetMachineGuid(), out desKey, out devType,
+					GetMachineGuid(), out publicKeyModulus, out publicKeyExponent,
 					out newPairedDevice.SerialNumber);
 				sequence = GetSequenceNo();
-				// desKey and devType hold the register's RSA public key: modulus and exponent.
 				byte[] sessionKey, keyCheckValue;
 				using (TripleDES tdes = TripleDES.Create())
 				{
@@ -1796,11 +1784,11 @@ namespace Veltano.PluManager
 					// Key check value: the first 3 bytes of a zero block encrypted with the key.
 					keyCheckValue = tdes.CreateEncryptor().TransformFinalBlock(new byte[8], 0, 8).Take(3).ToArray();
 				}
-				byte[] exponent = BitConverter.GetBytes(devType).Reverse().SkipWhile(b => b == 0).ToArray();
+				byte[] exponent = BitConverter.GetBytes(publicKeyExponent).Reverse().SkipWhile(b => b == 0).ToArray();
 				byte[] keyEncrypted;
 				using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider())
 				{
-					rsa.ImportParameters(new RSAParameters { Modulus = desKey, Exponent = exponent });
+					rsa.ImportParameters(new RSAParameters { Modulus = publicKeyModulus, Exponent = exponent });
 					keyEncrypted = rsa.Encrypt(sessionKey, false);
 				}
 				m_communication.SendEncrytedKeyGeneratingMessage(sequence, GetMachineGuid(),
@@ -1845,9 +1833,6 @@ namespace Veltano.PluManager
         /// </summary>
         private void PasswordEntry()
         {
-			if (m_password_count > 0)
-			{
-			}
 			m_password_count++;
         }
         private void UpdateProgressBar(int progress)
