@@ -35,8 +35,8 @@ namespace Veltano.PluManager
         /// </summary>
         private const string BOLD = "●";
 
-        private const byte m_escapes_bold_on = (byte)2;
-        private const byte m_escapes_bold_off = (byte)1;
+        private const byte m_escapes_bold_on = 2;
+        private const byte m_escapes_bold_off = 1;
 
         /// <summary>
         /// These are speed codes sent to the device and to the port, not baud rates.
@@ -44,72 +44,72 @@ namespace Veltano.PluManager
         private const byte LOW_SPEED = 0;
         private const byte HIGH_SPEED = 4;
 
-        private const byte m_cmd_plu_info = (byte)0;
-        private const byte m_cmd_plu_page_upload = (byte)1;
-        private const byte m_cmd_plu_page_download = (byte)2;
+        private const byte m_cmd_plu_info = 0;
+        private const byte m_cmd_plu_page_upload = 1;
+        private const byte m_cmd_plu_page_download = 2;
 
-        private const byte m_cmd_dep_info = (byte)215;
-        private const byte m_cmd_dep_list_upload = (byte)214;
-        private const byte m_cmd_dep_list_download = (byte)213;
+        private const byte m_cmd_dep_info = 215;
+        private const byte m_cmd_dep_list_upload = 214;
+        private const byte m_cmd_dep_list_download = 213;
 
-        private const byte m_cmd_set_clerk_password = (byte)6;
-        private const byte m_cmd_set_master_password = (byte)7;
+        private const byte m_cmd_set_clerk_password = 6;
+        private const byte m_cmd_set_master_password = 7;
 
-        private const byte m_cmd_head_footer_info = (byte)8;
-        private const byte m_cmd_header_upload = (byte)9;
-        private const byte m_cmd_header_download = (byte)10;
-        private const byte m_cmd_footer_upload = (byte)11;
-        private const byte m_cmd_footer_download = (byte)12;
+        private const byte m_cmd_head_footer_info = 8;
+        private const byte m_cmd_header_upload = 9;
+        private const byte m_cmd_header_download = 10;
+        private const byte m_cmd_footer_upload = 11;
+        private const byte m_cmd_footer_download = 12;
 
-        private const byte m_cmd_date_time = (byte)13;
+        private const byte m_cmd_date_time = 13;
 
-        private const byte m_cmd_set_printer_intensity = (byte)14;
-        private const byte m_cmd_get_printer_intensity = (byte)15;
+        private const byte m_cmd_set_printer_intensity = 14;
+        private const byte m_cmd_get_printer_intensity = 15;
 
-        private const byte m_cmd_set_barcode_type = (byte)16;
-        private const byte m_cmd_get_barcode_type = (byte)17;
+        private const byte m_cmd_set_barcode_type = 16;
+        private const byte m_cmd_get_barcode_type = 17;
 
-        private const byte m_cmd_set_minus_percent_rate = (byte)18;
-        private const byte m_cmd_get_minus_percent_rate = (byte)19;
+        private const byte m_cmd_set_minus_percent_rate = 18;
+        private const byte m_cmd_get_minus_percent_rate = 19;
 
-        private const byte m_cmd_set_plus_percent_rate = (byte)20;
-        private const byte m_cmd_get_plus_percent_rate = (byte)21;
+        private const byte m_cmd_set_plus_percent_rate = 20;
+        private const byte m_cmd_get_plus_percent_rate = 21;
 
-        private const byte m_cmd_foreign_currency_info = (byte)22;
-        private const byte m_cmd_foreign_currency_upload = (byte)23;
-        private const byte m_cmd_foreign_currency_download = (byte)24;
+        private const byte m_cmd_foreign_currency_info = 22;
+        private const byte m_cmd_foreign_currency_upload = 23;
+        private const byte m_cmd_foreign_currency_download = 24;
 
-        private const byte m_cmd_codepage_info = (byte)25;
+        private const byte m_cmd_codepage_info = 25;
 
-        private const byte m_cmd_receipt_image_info = (byte)26;
-        private const byte m_cmd_receipt_image_upload = (byte)27;
-        private const byte m_cmd_receipt_image_download = (byte)28;
+        private const byte m_cmd_receipt_image_info = 26;
+        private const byte m_cmd_receipt_image_upload = 27;
+        private const byte m_cmd_receipt_image_download = 28;
 
-        private const byte m_cmd_tax_list_info = (byte)29;
-        private const byte m_cmd_tax_list_upload = (byte)30;
-        private const byte m_cmd_tax_list_download = (byte)31;
+        private const byte m_cmd_tax_list_info = 29;
+        private const byte m_cmd_tax_list_upload = 30;
+        private const byte m_cmd_tax_list_download = 31;
 
-        private const byte m_cmd_get_fw_info = (byte)32;
+        private const byte m_cmd_get_fw_info = 32;
 
-        private const byte m_cmd_set_uart_speed = (byte)33;
+        private const byte m_cmd_set_uart_speed = 33;
 
-        private const byte m_cmd_plu_csv = (byte)34;
-        private const byte m_cmd_plu_many = (byte)35;
-        private const byte m_cmd_plu_insert_many = (byte)36;
+        private const byte m_cmd_plu_csv = 34;
+        private const byte m_cmd_plu_many = 35;
+        private const byte m_cmd_plu_insert_many = 36;
 
-        private const byte m_cmd_plu_stats = (byte)37;
-        private const byte m_cmd_get_master_password = (byte)38;
-        private const byte m_cmd_get_clerk_password = (byte)39;
+        private const byte m_cmd_plu_stats = 37;
+        private const byte m_cmd_get_master_password = 38;
+        private const byte m_cmd_get_clerk_password = 39;
 
-        private const byte m_cmd_update_price_stock = (byte)40;
-        private const byte m_cmd_get_plu_info = (byte)41;
-        private const byte m_cmd_delete_all_plu_items = (byte)42;
+        private const byte m_cmd_update_price_stock = 40;
+        private const byte m_cmd_get_plu_info = 41;
+        private const byte m_cmd_delete_all_plu_items = 42;
 
-        private const byte m_cmd_recycle_list_info = (byte)48;
-        private const byte m_cmd_recycle_list_upload = (byte)49;
-        private const byte m_cmd_recycle_list_download = (byte)50;
+        private const byte m_cmd_recycle_list_info = 48;
+        private const byte m_cmd_recycle_list_upload = 49;
+        private const byte m_cmd_recycle_list_download = 50;
 
-        private const byte m_cmd_set_password = (byte)128;
+        private const byte m_cmd_set_password = 128;
 
         private byte m_communication_speed;
 
@@ -249,7 +249,7 @@ namespace Veltano.PluManager
             {
                 this.OnProgressChanged(SerialCommunicationRes.SET_MASTER_PW);
                 m_low_level_communication.CancelPending = false;
-                byte[] data = DataConvertor.ConvertData2ByteArray((int)password, 2);
+                byte[] data = DataConvertor.ConvertData2ByteArray(password, 2);
 
                 LowLevelCommunication.ErrorCode lRes = m_low_level_communication.SendCommand(m_cmd_set_master_password, data);
                 if (lRes != LowLevelCommunication.ErrorCode.OK)
@@ -737,7 +737,7 @@ namespace Veltano.PluManager
 
         public void SetMinusPercentRate(UInt16 rate)
         {
-            byte[] data = DataConvertor.ConvertData2ByteArray((int)rate, 2);
+            byte[] data = DataConvertor.ConvertData2ByteArray(rate, 2);
             m_low_level_communication.CancelPending = false;
 
             try
@@ -806,7 +806,7 @@ namespace Veltano.PluManager
 
         public void SetPlusPercentRate(UInt16 rate)
         {
-            byte[] data = DataConvertor.ConvertData2ByteArray((int)rate, 2);
+            byte[] data = DataConvertor.ConvertData2ByteArray(rate, 2);
             m_low_level_communication.CancelPending = false;
 
             try
@@ -1196,9 +1196,7 @@ namespace Veltano.PluManager
                 // raised.
                 this.m_old_progress = 0;
 
-                // The out parameters are named in the opposite order from GetTaxInfo. The value
-                // returned is the one GetTaxInfo writes first.
-                this.GetTaxInfo(out tax_size, out tax_entries);
+                this.GetTaxInfo(out tax_entries, out tax_size);
 
             }
             catch (TimeoutException exc)
@@ -1213,7 +1211,7 @@ namespace Veltano.PluManager
                 this.SerialStateChanged(this, e);
             }
 
-            return tax_size;
+            return tax_entries;
         }
 
         public byte[] DownloadTax()
@@ -1694,7 +1692,7 @@ namespace Veltano.PluManager
     					// many bytes as the new number has. Reusing the buffer would leave digits
     					// from a longer previous bound behind the shorter one.
     					sendData = new byte[12];
-    					this.OnProgressChanged((double)group_count, (double)(current_group+1-groups_start));
+    					this.OnProgressChanged(group_count, current_group+1-groups_start);
                     }
                 }
                 catch(TimeoutException exc)
@@ -2065,7 +2063,7 @@ namespace Veltano.PluManager
                 // A fresh buffer is needed so the digits of a longer previous bound do not remain
                 // after a shorter one.
                 sendData = new byte[12];
-                this.OnProgressChanged((double)group_count, (double)(current_group + 1 - groups_start));
+                this.OnProgressChanged(group_count, current_group + 1 - groups_start);
             }
 
             return plu_info_list;
@@ -2385,7 +2383,7 @@ namespace Veltano.PluManager
         internal void ChangeUartSpeed(byte speed)
         {
             byte[] data = new byte[1];
-            data[0] = (byte)speed;
+            data[0] = speed;
             // The field is updated before the command is sent, so it holds the requested speed
             // even when the command fails.
             m_communication_speed = speed;
