@@ -329,7 +329,7 @@ namespace Veltano.PluManager
             Byte[] command_seq;
             UInt32 len, total_len;
             Byte[] len_array, fld_len_array;
-            Byte[] dev_serial = System.Text.Encoding.Default.GetBytes(this.m_serial_number);
+            Byte[] pc_serial = System.Text.Encoding.Default.GetBytes(this.m_serial_number);
 
             m_time_out_init = m_time_out_offset;
          
@@ -377,14 +377,14 @@ namespace Veltano.PluManager
             m_command_sequence_list.Add((Byte)(len >> 8));
             m_command_sequence_list.Add((Byte)(len & 0xFF));
 
-            // Dev serial number
+            // PC serial number
             for (int i = 0; i < 13; i++)
             {
-                m_command_sequence_list.Add(dev_serial[i]);
+                m_command_sequence_list.Add(pc_serial[i]);
             }
-            // The LRC is run over the whole dev_serial array, not just the 13 bytes sent. Sender
+            // The LRC is run over the whole pc_serial array, not just the 13 bytes sent. Sender
             // and receiver agree only while the encoded serial is exactly 13 bytes long.
-            Lrc.Calculate(dev_serial, ref lrc);
+            Lrc.Calculate(pc_serial, ref lrc);
             
             // Msg Type
             for (int i = 0; i < 3; i++)
@@ -519,7 +519,7 @@ namespace Veltano.PluManager
             Byte[] len = new Byte[2];
             Byte[] result;
             UInt32 index;
-            Byte lrc = 0, received_hrc = 0;
+            Byte lrc = 0, received_lrc = 0;
 
             if (!m_port.IsOpen)
             {
@@ -560,20 +560,20 @@ namespace Veltano.PluManager
 
                 // The ETX byte that follows the LRC is never read here. It is cleared by
                 // ClearReadBuffer before the next send.
-                received_hrc = ReadByte();   // Received lrc
+                received_lrc = ReadByte();   // Received lrc
 
                 // A mismatch throws EcrCommunicationException instead of TimeoutException, so
                 // callers treat it as a general failure, not a timeout.
-                if (received_hrc != lrc)
+                if (received_lrc != lrc)
                 {
-                    Debug.WriteLine(string.Format("Received lrc: {0}, Calculated lrc: {1}", received_hrc, lrc));
+                    Debug.WriteLine(string.Format("Received lrc: {0}, Calculated lrc: {1}", received_lrc, lrc));
                     throw new EcrCommunicationException(true,
                         LowLevelCommunicationRes.TRANSMISSION_ERROR,
                         LowLevelCommunicationRes.WRONG_CRC,
-                        "Function: ReceiveRawArray() / Wrong LRC (" + received_hrc + "/" + lrc + ")");
+                        "Function: ReceiveRawArray() / Wrong LRC (" + received_lrc + "/" + lrc + ")");
                 }
 
-                result[protocol_len + 2] = received_hrc;
+                result[protocol_len + 2] = received_lrc;
                 
             }
             catch (TimeoutException t_exc)
@@ -594,7 +594,7 @@ namespace Veltano.PluManager
         /// Receive data (only in messages that contains data)
         /// </summary>
         /// <returns></returns>
-        public List<Byte> ReceiveCommand(Byte excpeted_cmd)
+        public List<Byte> ReceiveCommand(Byte expected_cmd)
         {
 
             Byte cmd;
@@ -681,12 +681,12 @@ namespace Veltano.PluManager
                 // stays on the group tag, so the next length read also skips these 3 bytes.
                 cmd = byte_array[index + 3 - 1];
 
-                if (cmd != excpeted_cmd)
+                if (cmd != expected_cmd)
                 {
                     throw new EcrCommunicationException(true, 
                         LowLevelCommunicationRes.TRANSMISSION_ERROR, 
                         LowLevelCommunicationRes.TRANSMISSION_ERROR, 
-                        "Function: ReceiveCommand() / Wrong message tag received (" + cmd.ToString("X2") + "/" + excpeted_cmd.ToString("X2") + ")");
+                        "Function: ReceiveCommand() / Wrong message tag received (" + cmd.ToString("X2") + "/" + expected_cmd.ToString("X2") + ")");
                 }
 
                 cmd_length = DataConvertor.GetFieldLenSizeAndNextPos(byte_array, 3, ref index, false);
