@@ -394,7 +394,7 @@ namespace Veltano.PluManager
                 {
                     // Bytes 1 and 2 are the bold on and off codes. Both are shown as the same BOLD
                     // marker, so a downloaded line can be uploaded again unchanged.
-                    if (rec_data[x] == 2 || rec_data[x] == 1)
+                    if (rec_data[x] == m_escapes_bold_on || rec_data[x] == m_escapes_bold_off)
                         return_value += BOLD;
                     else
                         return_value += m_encoding.GetString(rec_data.ToArray(), x, 1);
@@ -525,7 +525,7 @@ namespace Veltano.PluManager
                 {
                     // Bytes 1 and 2 become the BOLD marker, matching the encoding used by
                     // FooterUpload.
-                    if (rec_data[x] == 2 || rec_data[x] == 1)
+                    if (rec_data[x] == m_escapes_bold_on || rec_data[x] == m_escapes_bold_off)
                         return_value += BOLD;
                     else
                         return_value += m_encoding.GetString(rec_data.ToArray(), x, 1);
