@@ -10,7 +10,7 @@ namespace Veltano.PluManager
     ///</summary>
     public class ForeignCurrencyItem
     {
-        private int n;
+        private int m_no;
         // Para birimi id'si
 	    private string m_name = "";						// Para birimi adı
 	    private ulong m_rate = 0;						// Para birimi kuru
@@ -38,11 +38,11 @@ namespace Veltano.PluManager
         {
             get
             {
-                return n;
+                return m_no;
             }
             set
             {
-                n = value;
+                m_no = value;
             }
         }
         // Para birimi adı
